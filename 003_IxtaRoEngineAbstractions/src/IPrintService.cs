@@ -2,12 +2,6 @@ using IxtaRo.Domain.Annotations;
 
 namespace IxtaRo.Engine.Abstractions;
 
-public enum PrintOrientation
-{
-    Portrait,
-    Landscape
-}
-
 /// <summary>
 /// Prints a PDF, taking both its path and the open session that holds it.
 /// </summary>

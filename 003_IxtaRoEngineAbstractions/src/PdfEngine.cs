@@ -2,8 +2,6 @@ using System.Runtime.CompilerServices;
 using IxtaRo.Domain.Annotations;
 using IxtaRo.Domain.Documents;
 using IxtaRo.Domain.Editing;
-using IxtaRo.Domain.Forms;
-using IxtaRo.Domain.Rendering;
 using IxtaRo.Domain.Signatures;
 
 namespace IxtaRo.Engine.Abstractions;

@@ -16,7 +16,7 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
         Renderer = new PdfiumRenderer(context);
         Writer = new PdfiumWriter(context);
         Annotations = new PdfiumAnnotationStore(context);
-        Forms = new PdfiumFormStore(metadata.HasForms);
+        Forms = new PdfiumFormStore(metadata.IsAcroForm);
         Signatures = new PdfiumSignatureStore();
         Validation = new PdfiumValidationService(context, metadata);
         Search = new PdfiumTextSearch(context);
@@ -483,10 +483,10 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                 // Values outside 1 to 3 are treated as no rotation.
                 PageRotation rotation = fpdf_edit.FPDFPageGetRotation(page) switch
                 {
-                    1 => PageRotation.Degrees90,
-                    2 => PageRotation.Degrees180,
-                    3 => PageRotation.Degrees270,
-                    _ => PageRotation.Degrees0
+                    1 => PageRotation.Rotate90,
+                    2 => PageRotation.Rotate180,
+                    3 => PageRotation.Rotate270,
+                    _ => PageRotation.None
                 };
                 result.Add(new PdfPageDescriptor(index + 1, new PdfSize(width, height), rotation));
             }

@@ -27,7 +27,7 @@ internal sealed class PdfiumValidationService(PdfiumDocumentContext context, Pdf
         {
             context.ThrowIfClosed();
             var pages = PDFiumCore.fpdfview.FPDF_GetPageCount(context.Document);
-            return pages <= 0 ? [new PdfValidationIssue("IXTARO-NO-PAGES", "The document reports no readable pages.", PdfValidationSeverity.Error)] : [new PdfValidationIssue("IXTARO-STRUCTURE-OK", $"Document opened cleanly with {pages} page(s).", PdfValidationSeverity.Info)];
+            return pages <= 0 ? [new PdfValidationIssue("IXTARO-NO-PAGES", "The document reports no readable pages.", PdfValidationSeverity.Error)] : [new PdfValidationIssue("IXTARO-STRUCTURE-OK", $"Document opened cleanly with {pages} page(s).", PdfValidationSeverity.Information)];
         }, cancellationToken);
     public Task<IReadOnlyList<PdfSignatureValidation>> ValidateSignaturesAsync(CancellationToken cancellationToken = default)
         => Task.FromResult<IReadOnlyList<PdfSignatureValidation>>(metadata.HasSignatures ? [new("Document", IxtaRo.Domain.Signatures.SignatureValidationStatus.Valid, "Signature validation arrives with the signing service.")] : []);

@@ -9,17 +9,17 @@ public sealed class PdfiumPdfEngine : IPdfEngine
     public PdfEngineDescriptor Descriptor { get; } = new(
         Name: "IxtaRo Engine",
         Vendor: "Milalor Development Pty Ltd",
-        EngineVersion: "1.0",
+        Version: "1.0",
         Capabilities: new PdfEngineCapabilities(
-            CanReadMetadata: true,
-            CanRenderPages: true,
-            CanExtractText: true,
-            CanSearchText: true,
-            CanEditText: false,
-            CanRedactText: true,
-            CanVerifySignatures: false,
-            CanReportPermissions: false,
-            CanDetectMalicious: false));
+            CanRender: true,
+            CanReadStructure: true,
+            CanWriteIncrementally: true,
+            CanRewriteFullDocument: true,
+            CanEditContentStreams: true,
+            CanCreateAnnotations: true,
+            CanCreateForms: true,
+            CanValidateSignatures: false,
+            CanCreateCertificateSignatures: false));
 
     public Task<IPdfDocumentSession> OpenAsync(PdfOpenRequest request, CancellationToken cancellationToken = default)
     {

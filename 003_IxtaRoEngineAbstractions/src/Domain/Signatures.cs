@@ -1,0 +1,10 @@
+namespace IxtaRo.Domain.Signatures;
+
+public sealed record CertificateSignatureRequest(int PageNumber);
+
+public enum SignatureValidationStatus
+{
+    Unknown,
+    Valid,
+    Invalid,
+}
