@@ -23,11 +23,11 @@ public sealed class IxtaRoWorkspace
 
     public LicenceState Licence => State.Licence;
 
-    /// <summary>Closes the current document first; a failed open leaves no document open.</summary>
+    /// <summary>Replaces the open document; a failed open leaves the current one open.</summary>
     public async Task<IPdfDocumentSession> OpenAsync(string filePath, string? password = null, CancellationToken cancellationToken = default)
     {
-        await CloseAsync();
         var session = await Engine.OpenAsync(new PdfOpenRequest(filePath, password), cancellationToken);
+        await CloseAsync();
         Session = session;
         State = State with { ActiveDocument = session.Metadata, Pages = session.Pages, IsDocumentOpen = true };
         return session;

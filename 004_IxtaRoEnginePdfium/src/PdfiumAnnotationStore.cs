@@ -156,7 +156,9 @@ internal sealed class PdfiumAnnotationStore(PdfiumDocumentContext context) : IPd
             var bounds = annotation.Bounds;
             SetRect(handle, bounds);
             var (r, g, b, a) = ColorFor(annotation);
-            fpdf_annot.FPDFAnnotSetColor(handle, FPDFANNOT_COLORTYPE.FPDFANNOT_COLORTYPE_Color, r, g, b, a);
+            // A FreeText annotation's /C is its background; its text takes the colour of its DA string.
+            if (subtype != PdfiumNative.SubtypeFreeText)
+                fpdf_annot.FPDFAnnotSetColor(handle, FPDFANNOT_COLORTYPE.FPDFANNOT_COLORTYPE_Color, r, g, b, a);
             switch (annotation.Kind)
             {
                 case PdfAnnotationKind.Ink:

@@ -161,6 +161,7 @@ public class PdfiumEngineTests
                 },
                 new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Highlight, 1, new PdfRect(70, 685, 150, 25), null, now),
                 new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Comment, 2, new PdfRect(300, 300, 20, 20), "Check this", now),
+                new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Text, 2, new PdfRect(100, 500, 200, 30), "Approved", now) { FontSize = 14 },
                 new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.FormField, 3, new PdfRect(100, 400, 200, 24), "Jane Doe", now) { FontSize = 12 },
             ]);
             if (incremental) await session.Writer.SaveIncrementalAsync(target);
@@ -173,6 +174,10 @@ public class PdfiumEngineTests
         Assert.Matches(new Regex(@"/Subtype\s*/Highlight"), raw);
         Assert.Contains("Check this", raw);
         await using var reopened = await engine.OpenAsync(new PdfOpenRequest(target));
+        // The text box shows dark text on the page, not a box filled with the text's colour.
+        var page2 = await reopened.Renderer.RenderPageAsync(new PdfRenderRequest(2, 1, PageRotation.None, 72));
+        var box = Enumerable.Range(100, 200).SelectMany(x => Enumerable.Range(842 - 530, 30).Select(y => page2.BgraPixels[(y * page2.Width + x) * 4 + 1])).ToList();
+        Assert.InRange(box.Count(v => v < 110), 30, box.Count / 3);
         var field = Assert.Single(await reopened.Annotations.ReadFieldsAsync());
         Assert.Equal((PdfAnnotationKind.FormField, 3, "Jane Doe"), (field.Kind, field.PageNumber, field.Label));
         Assert.Equal(new PdfRect(100, 400, 200, 24), field.Bounds);

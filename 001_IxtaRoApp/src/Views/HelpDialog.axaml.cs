@@ -94,7 +94,7 @@ public partial class HelpDialog : Window
         FontSize = size,
         FontWeight = weight,
         Margin = new Avalonia.Thickness(0, topMargin, 0, 2),
-        FontFamily = (FontFamily)FindResource("FontDisplay")!,
+        FontFamily = (FontFamily)this.FindResource("FontDisplay")!,
     };
 
     private TextBlock Paragraph(string text, double maxWidth)
@@ -105,7 +105,7 @@ public partial class HelpDialog : Window
         {
             var run = new Avalonia.Controls.Documents.Run(segment.text);
             if (segment.bold) run.FontWeight = FontWeight.Bold;
-            if (segment.mono) { run.FontFamily = (FontFamily)FindResource("FontMono")!; run.FontSize = 12; }
+            if (segment.mono) { run.FontFamily = (FontFamily)this.FindResource("FontMono")!; run.FontSize = 12; }
             inlines.Add(run);
         }
         tb.Inlines = inlines;

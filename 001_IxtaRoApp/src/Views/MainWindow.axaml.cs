@@ -12,7 +12,7 @@ public partial class MainWindow : CoreWindow
     private async void RequestFeature_OnClick(object? sender, RoutedEventArgs e)
     {
         // Passing false opens the dialog as a feature request rather than a bug report.
-        await new SupportDialog(isBugReport: false, settings.Email).ShowDialog(this);
+        await new SupportDialog(isBug: false, settings.Email).ShowDialog(this);
     }
 
     /// <summary>

@@ -114,11 +114,11 @@ public partial class PrintDialog : Window
             pageRange = string.IsNullOrWhiteSpace(RangeBox.Text) ? null : RangeBox.Text.Trim();
 
         Close(new PrintOptions(printer,
-            copies: copies,
-            pageRange: pageRange,
-            paper: PaperBox.SelectedItem as string ?? "A4",
-            orientation: LandscapeToggle.IsChecked == true ? PrintOrientation.Landscape : PrintOrientation.Portrait,
-            collate: CollateBox.IsChecked == true));
+            Copies: copies,
+            PageRange: pageRange,
+            PaperSize: PaperBox.SelectedItem as string ?? "A4",
+            Orientation: LandscapeToggle.IsChecked == true ? PrintOrientation.Landscape : PrintOrientation.Portrait,
+            Collate: CollateBox.IsChecked == true));
     }
 
     private void Cancel_OnClick(object sender, RoutedEventArgs e) => Close(null);

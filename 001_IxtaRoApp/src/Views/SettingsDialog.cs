@@ -99,7 +99,7 @@ public partial class SettingsDialog : Window
             row.Children.Add(new TextBlock
             {
                 Text = text,
-                FontFamily = new FontFamily("avares://IxtaRo.App/Assets/Fonts#" + font),
+                FontFamily = new FontFamily("avares://IxtaRo.App/Assets/Fonts#" + font + ", $Default"),
                 FontSize = 26,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 Foreground = new SolidColorBrush(Color.FromRgb(2, 30, 50))

@@ -38,7 +38,7 @@ public partial class SupportDialog : Window
             // attaching the log to feature requests.
             AttachLogBox.IsVisible = false;
             AttachLogBox.IsChecked = false;
-            MessageBox.PlaceholderText = "Describe the feature and when you would use it.";
+            MessageBox.Watermark = "Describe the feature and when you would use it.";
         }
 
         EmailBox.Text = prefillEmail ?? string.Empty;
@@ -63,13 +63,13 @@ public partial class SupportDialog : Window
 
         // A blank email is sent as null, and the crash event id accompanies bug reports only.
         var ok = await client.SendAsync(new SupportClient.SupportSubmission(
-            kind: isBug ? "bug" : "feature",
-            email: string.IsNullOrWhiteSpace(EmailBox.Text) ? null : EmailBox.Text.Trim(),
-            message: message,
-            appVersion: AppVersion.Display,
-            os: $"{Environment.OSVersion.Platform} {Environment.OSVersion.VersionString}",
-            logTail: AttachLogBox.IsChecked == true ? SupportClient.ReadRedactedLogTail() : null,
-            errorId: isBug ? CrashReporting.LastEventId : null));
+            Kind: isBug ? "bug" : "feature",
+            Email: string.IsNullOrWhiteSpace(EmailBox.Text) ? null : EmailBox.Text.Trim(),
+            Message: message,
+            AppVersion: AppVersion.Display,
+            Os: $"{Environment.OSVersion.Platform} {Environment.OSVersion.VersionString}",
+            LogTail: AttachLogBox.IsChecked == true ? SupportClient.ReadRedactedLogTail() : null,
+            EventId: isBug ? CrashReporting.LastEventId : null));
 
         if (ok)
         {

@@ -22,12 +22,10 @@ public sealed class QpdfService(string qpdfCommand) : IPdfStructureTool
         var output = await ToolProcess.RunAsync(qpdfCommand, ["--check", filePath], cancellationToken);
         var raw = (output.StandardOutput + output.StandardError).Trim();
         var issues = raw.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(line => line.StartsWith("WARNING:", StringComparison.Ordinal) || line.Contains("error", StringComparison.OrdinalIgnoreCase))
-            .Select(line => line.StartsWith("WARNING:", StringComparison.Ordinal)
-                ? new PdfValidationIssue("QPDF-WARNING", line["WARNING:".Length..].Trim(), PdfValidationSeverity.Warning)
-                : new PdfValidationIssue("QPDF-ERROR", line, PdfValidationSeverity.Error))
+            .Where(line => line.StartsWith("WARNING:", StringComparison.Ordinal))
+            .Select(line => new PdfValidationIssue("QPDF-WARNING", line["WARNING:".Length..].Trim(), PdfValidationSeverity.Warning))
             .ToList();
-        if (output.ExitCode != 0 && issues.Count == 0)
+        if (output.ExitCode is not (0 or WarningsExitCode))
         {
             issues.Add(new PdfValidationIssue("QPDF-ERROR", output.Message, PdfValidationSeverity.Error));
         }
