@@ -1,5 +1,3 @@
-using System.Formats.Asn1;
-using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Text.RegularExpressions;
 using IxtaRo.Domain.Documents;
@@ -41,15 +39,7 @@ public class SigningTests
         var original = await File.ReadAllBytesAsync(input);
         Assert.Equal(original, bytes[..original.Length]);
         var text = Encoding.Latin1.GetString(bytes);
-        var range = Regex.Match(text, @"/ByteRange \[(\d+) (\d+) (\d+) (\d+)\]").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
-        Assert.Equal(bytes.Length, range[2] + range[3]);
-        var signedData = bytes[range[0]..range[1]].Concat(bytes[range[2]..(range[2] + range[3])]).ToArray();
-        var cms = new SignedCms(new ContentInfo(signedData), detached: true);
-        var contents = Convert.FromHexString(text[(range[1] + 1)..(range[2] - 1)]);
-        AsnDecoder.ReadEncodedValue(contents, AsnEncodingRules.BER, out _, out _, out var derLength);
-        cms.Decode(contents[..derLength]);
-        cms.CheckSignature(verifySignatureOnly: true);
-        Assert.Equal(certificate.Certificate.Thumbprint, cms.SignerInfos[0].Certificate!.Thumbprint);
+        Assert.Equal(certificate.Certificate.Thumbprint, TestPdf.VerifiedSigner(output).Thumbprint);
         Assert.Contains("/Reason (Approved)", text);
         Assert.True((await new QpdfService("qpdf").CheckAsync(output)).IsStructurallyValid);
 

@@ -1,5 +1,12 @@
 using System.Diagnostics;
+using System.Formats.Asn1;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
+using IxtaRo.Domain.Documents;
+using IxtaRo.Engine.Abstractions;
+using IxtaRo.Engine.Pdfium;
 
 namespace IxtaRo.Tests;
 
@@ -52,5 +59,36 @@ internal static class TestPdf
         var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         process.WaitForExit();
         return output;
+    }
+
+    /// <summary>Draws one line of text into an image file (a PPM), rendered by PDFium.</summary>
+    public static async Task<string> DrawTextImage(string folder, string name, string text)
+    {
+        var pdf = Write(Path.Combine(folder, name + ".pdf"), (400, 150, text));
+        await using var session = await new PdfiumPdfEngine().OpenAsync(new PdfOpenRequest(pdf));
+        var render = await session.Renderer.RenderPageAsync(new PdfRenderRequest(1, 1, PageRotation.None, 216));
+        var path = Path.Combine(folder, name + ".ppm");
+        await using var file = File.Create(path);
+        file.Write(Encoding.ASCII.GetBytes($"P6\n{render.Width} {render.Height}\n255\n"));
+        for (var i = 0; i < render.BgraPixels.Length; i += 4)
+        {
+            file.Write([render.BgraPixels[i + 2], render.BgraPixels[i + 1], render.BgraPixels[i]]);
+        }
+        return path;
+    }
+
+    /// <summary>The signer of a signed PDF whose detached CMS signature verifies over its byte ranges; throws otherwise.</summary>
+    public static X509Certificate2 VerifiedSigner(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var text = Encoding.Latin1.GetString(bytes);
+        var range = Regex.Match(text, @"/ByteRange \[(\d+) (\d+) (\d+) (\d+)\]").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+        if (bytes.Length != range[2] + range[3]) throw new InvalidDataException("The byte ranges do not cover the file.");
+        var cms = new SignedCms(new ContentInfo([.. bytes[range[0]..range[1]], .. bytes[range[2]..]]), detached: true);
+        var contents = Convert.FromHexString(text[(range[1] + 1)..(range[2] - 1)]);
+        AsnDecoder.ReadEncodedValue(contents, AsnEncodingRules.BER, out _, out _, out var derLength);
+        cms.Decode(contents[..derLength]);
+        cms.CheckSignature(verifySignatureOnly: true);
+        return cms.SignerInfos[0].Certificate!;
     }
 }

@@ -53,28 +53,12 @@ public class ToolsTests
         Assert.Contains("notes.pdf", error.Message);
     }
 
-    /// <summary>Draws one line of text into an image file, through PDFium.</summary>
-    private async Task<string> DrawImage(string name, string text)
-    {
-        var pdf = TestPdf.Write(Path.Combine(folder, name + ".pdf"), (400, 150, text));
-        await using var session = await engine.OpenAsync(new PdfOpenRequest(pdf));
-        var render = await session.Renderer.RenderPageAsync(new PdfRenderRequest(1, 1, PageRotation.None, 216));
-        var path = Path.Combine(folder, name + ".ppm");
-        await using var file = File.Create(path);
-        file.Write(System.Text.Encoding.ASCII.GetBytes($"P6\n{render.Width} {render.Height}\n255\n"));
-        for (var i = 0; i < render.BgraPixels.Length; i += 4)
-        {
-            file.Write([render.BgraPixels[i + 2], render.BgraPixels[i + 1], render.BgraPixels[i]]);
-        }
-        return path;
-    }
-
     [Fact]
     public async Task Ocr_reads_an_image_and_makes_a_searchable_pdf_of_two()
     {
         var ocr = new TesseractOcrService("tesseract", "qpdf", "eng");
-        var first = await DrawImage("first", "Quarterly invoice");
-        var second = await DrawImage("second", "Delivery receipt");
+        var first = await TestPdf.DrawTextImage(folder, "first", "Quarterly invoice");
+        var second = await TestPdf.DrawTextImage(folder, "second", "Delivery receipt");
         var output = Path.Combine(folder, "searchable.pdf");
 
         Assert.True(await ocr.IsAvailableAsync());
