@@ -15,7 +15,7 @@ public sealed class PdfiumPdfEngine : IPdfEngine
             CanReadStructure: true,
             CanWriteIncrementally: true,
             CanRewriteFullDocument: true,
-            CanEditContentStreams: true,
+            CanEditContentStreams: false,
             CanCreateAnnotations: true,
             CanCreateForms: true,
             CanValidateSignatures: false,

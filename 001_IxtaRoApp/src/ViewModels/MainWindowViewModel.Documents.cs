@@ -165,12 +165,23 @@ public partial class MainWindowViewModel
 
     // ---- OCR and conversion ----
 
+    /// <summary>Whether an outside program answers; when it does not, the user is told what the job needs.</summary>
+    private async Task<bool> IsInstalledAsync(Task<bool> availability, string need)
+    {
+        if (await availability)
+        {
+            return true;
+        }
+
+        StatusMessage = need + ", which is not installed.";
+        return false;
+    }
+
     /// <summary>Recognises the images' text into a searchable PDF, one image a page, and opens it.</summary>
     public async Task MakeSearchablePdfAsync(IReadOnlyList<string> images, string destination)
     {
-        if (!await ocr.IsAvailableAsync())
+        if (!await IsInstalledAsync(ocr.IsAvailableAsync(), "OCR needs tesseract and qpdf"))
         {
-            StatusMessage = "OCR needs tesseract and qpdf, which are not installed.";
             return;
         }
 
@@ -184,9 +195,8 @@ public partial class MainWindowViewModel
     /// <summary>Recognises one image's text and puts it on the clipboard.</summary>
     public async Task RecogniseImageTextAsync(string image)
     {
-        if (!await ocr.IsAvailableAsync())
+        if (!await IsInstalledAsync(ocr.IsAvailableAsync(), "OCR needs tesseract and qpdf"))
         {
-            StatusMessage = "OCR needs tesseract and qpdf, which are not installed.";
             return;
         }
 
@@ -196,9 +206,8 @@ public partial class MainWindowViewModel
     /// <summary>Converts a document that LibreOffice reads into a PDF, and opens it.</summary>
     public async Task ConvertToPdfAsync(string source, string destination)
     {
-        if (!await converter.IsAvailableAsync())
+        if (!await IsInstalledAsync(converter.IsAvailableAsync(), "Converting needs LibreOffice (soffice)"))
         {
-            StatusMessage = "Converting needs LibreOffice (soffice), which is not installed.";
             return;
         }
 
@@ -216,9 +225,8 @@ public partial class MainWindowViewModel
         {
             return;
         }
-        if (!await converter.IsAvailableAsync())
+        if (!await IsInstalledAsync(converter.IsAvailableAsync(), "Converting needs LibreOffice (soffice)"))
         {
-            StatusMessage = "Converting needs LibreOffice (soffice), which is not installed.";
             return;
         }
 
@@ -280,9 +288,8 @@ public partial class MainWindowViewModel
         {
             return;
         }
-        if (!await structureTool.IsAvailableAsync())
+        if (!await IsInstalledAsync(structureTool.IsAvailableAsync(), "Optimising needs qpdf"))
         {
-            StatusMessage = "Optimising needs qpdf, which is not installed.";
             return;
         }
 

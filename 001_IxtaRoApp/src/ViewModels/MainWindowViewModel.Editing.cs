@@ -242,39 +242,45 @@ public partial class MainWindowViewModel
 
     // ---- Text: copy and highlight ----
 
-    public async void CopyTextInRegion(int pageNumber, PdfRect region)
+    public void CopyTextInRegion(int pageNumber, PdfRect region)
     {
         if (workspace.Session is not { } session)
         {
             return;
         }
 
-        var text = (await session.ExtractTextInRegionAsync(pageNumber, region)).Trim();
-        if (text.Length == 0)
+        _ = RunAsync("Copying…", async () =>
         {
-            StatusMessage = "No text there to copy.";
-            return;
-        }
-        CopyPlainText(text);
+            var text = (await session.ExtractTextInRegionAsync(pageNumber, region)).Trim();
+            if (text.Length == 0)
+            {
+                StatusMessage = "No text there to copy.";
+                return;
+            }
+            CopyPlainText(text);
+        });
     }
 
     /// <summary>One highlight a text line inside the region.</summary>
-    public async void HighlightTextInRegion(int pageNumber, PdfRect region)
+    public void HighlightTextInRegion(int pageNumber, PdfRect region)
     {
         if (workspace.Session is not { } session || PageAt(pageNumber) is not { } page)
         {
             return;
         }
 
-        var lines = await session.ExtractTextLineRectsInRegionAsync(pageNumber, region);
-        foreach (var line in lines)
+        _ = RunAsync("Highlighting…", async () =>
         {
-            page.Commit(new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Highlight, pageNumber, line, null, DateTimeOffset.Now) { ColorArgb = 0x80FFD60A });
-        }
-        if (lines.Count == 0)
-        {
-            StatusMessage = "No text there to highlight.";
-        }
+            var lines = await session.ExtractTextLineRectsInRegionAsync(pageNumber, region);
+            foreach (var line in lines)
+            {
+                page.Commit(new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Highlight, pageNumber, line, null, DateTimeOffset.Now) { ColorArgb = 0x80FFD60A });
+            }
+            if (lines.Count == 0)
+            {
+                StatusMessage = "No text there to highlight.";
+            }
+        });
     }
 
     // ---- Find ----
