@@ -121,8 +121,6 @@ public partial class MainWindowViewModel : ViewModelBase, IPageRenderHost
 
     public DocumentMarkups Markups { get; } = new();
 
-    public AppSettings Settings => settings;
-
     public LicenceState Licence => workspace.Licence;
 
     /// <summary>The file on disk that the open document was read from or last saved to.</summary>

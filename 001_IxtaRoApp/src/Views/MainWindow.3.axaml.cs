@@ -66,8 +66,6 @@ public partial class MainWindow
         Opened += async (_, _) => await OnOpenedAsync();
     }
 
-    public IReadOnlyList<AppCommand> Commands => commands;
-
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
