@@ -29,6 +29,8 @@ public partial class MainWindow
     public sealed record AppCommand(string Menu, string Name, string[] Keys, Func<Task> Run, bool NeedsDocument = true)
     {
         public string KeyText => Keys.Length > 0 ? Keys[0] : string.Empty;
+
+        public KeyGesture[] Gestures { get; } = Keys.Select(KeyGesture.Parse).ToArray();
     }
 
     private static readonly (PdfTool Tool, string Key, string Menu)[] ToolTable =
@@ -192,7 +194,7 @@ public partial class MainWindow
             var menu = new MenuItem { Header = "_" + group.Key };
             foreach (var command in group)
             {
-                var item = new MenuItem { Header = command.Name, InputGesture = command.Keys.Length > 0 ? KeyGesture.Parse(command.Keys[0]) : null };
+                var item = new MenuItem { Header = command.Name, InputGesture = command.Gestures.FirstOrDefault() };
                 item.Click += async (_, _) => await RunCommandAsync(command);
                 if (command.NeedsDocument)
                 {
@@ -244,7 +246,7 @@ public partial class MainWindow
 
         // Keys without Ctrl belong to a text box that has the focus.
         var typing = FocusManager?.GetFocusedElement() is TextBox && (e.KeyModifiers & KeyModifiers.Control) == 0;
-        var command = commands.FirstOrDefault(c => c.Keys.Any(k => KeyGesture.Parse(k).Matches(e)));
+        var command = commands.FirstOrDefault(c => c.Gestures.Any(g => g.Matches(e)));
         if (command is null || (typing && e.Key is not (Key.F1 or Key.F3)))
         {
             return;
