@@ -130,9 +130,11 @@ public class AppTests
         vm.LastPageCommand.Execute(null);
         vm.NextPageCommand.Execute(null);
         vm.FirstPageCommand.Execute(null);
-        Assert.Equal(new[] { 2, 3, 1 }, scrolledTo);
         vm.OnScrolled(2 * (792 + 2 * MainWindowViewModel.PageMargin) + 10, 700);
         Assert.Equal("Page 3 of 3", vm.PageStatus);
+        // A document opened, even over one scrolled down, starts at its first page.
+        await vm.LoadDocumentAsync(vm.FilePath!);
+        Assert.Equal(new[] { 1, 2, 3, 1, 1 }, scrolledTo);
     }
 
     [AvaloniaFact]

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.VisualTree;
 using IxtaRo.App;
 using IxtaRo.App.ViewModels;
 using IxtaRo.App.Views;
@@ -70,11 +71,14 @@ public class DocumentTests
         var path = Pages("secret.pdf", "Account 4711 hello", "Other hello");
         var vm = await Open(path);
         vm.Pages[0].Commit(new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Redaction, 1, new(60, 680, 400, 40), null, DateTimeOffset.Now));
+        await vm.Thumbnails[0].EnsureRenderedAsync();
 
         await vm.ApplyRedactionsCommand.ExecuteAsync(null);
         await vm.SaveCommand.ExecuteAsync(null);
 
         Assert.Empty(vm.Markups.Rows);
+        Assert.False(vm.Thumbnails[0].IsRendered);
+        Assert.DoesNotContain("4711", System.Text.Encoding.Latin1.GetString(await File.ReadAllBytesAsync(path)));
         var reopened = await Open(path);
         reopened.SearchQuery = "hello";
         await reopened.SearchCommand.ExecuteAsync(null);
@@ -161,13 +165,18 @@ public class DocumentTests
     [AvaloniaFact]
     public async Task The_palette_and_the_keys_run_the_program_s_commands()
     {
-        var vm = await Open(Pages("doc.pdf", "One"));
+        var vm = await Open(Pages("doc.pdf", "One", "Two"));
         var window = new MainWindow(new AppSettings { OnboardingComplete = true }) { DataContext = vm };
         window.Show();
         await AppTestSetup.Settle();
 
         window.KeyPress(Key.R, RawInputModifiers.None);
         Assert.Equal(IxtaRo.Domain.Editing.PdfTool.Shape, vm.ActiveTool);
+        // The page keys turn pages also when the page, inside its scroller, has the focus; Ctrl+Shift+= is Ctrl++.
+        window.GetVisualDescendants().OfType<PageView>().First().Focus();
+        window.KeyPress(Key.PageDown, RawInputModifiers.None);
+        window.KeyPress(Key.OemPlus, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Assert.Equal((2, "125%"), (vm.CurrentPage, vm.ZoomText));
         window.KeyPress(Key.K, RawInputModifiers.Control);
         await AppTestSetup.Settle(() => window.OwnedWindows.Count > 0);
         var palette = AppTests.OwnedWindow<PaletteDialog>(window);
@@ -176,9 +185,9 @@ public class DocumentTests
         await AppTestSetup.Settle(() => list.ItemCount == 1);
         Assert.Equal("Zoom in", Assert.Single(list.Items.Cast<MainWindow.AppCommand>()).Name);
         palette.KeyPress(Key.Enter, RawInputModifiers.None);
-        await AppTestSetup.Settle(() => vm.Zoom > 1);
+        await AppTestSetup.Settle(() => vm.Zoom > 1.25);
 
-        Assert.Equal("125%", vm.ZoomText);
+        Assert.Equal("156%", vm.ZoomText);
         window.Close();
     }
 }

@@ -137,20 +137,39 @@ public class EditingTests
     }
 
     [AvaloniaFact]
-    public async Task The_markups_panel_jumps_to_a_markup_and_resolves_it()
+    public async Task The_markups_panel_jumps_to_a_markup_whose_page_view_comes_later_selects_it_and_resolves_it()
     {
         var vm = await Open(ThreePages());
+        var window = ShowPage(vm);
+        await AppTestSetup.Settle();
+        var text = new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Text, 1, new(100, 600, 120, 20), "Edited label", DateTimeOffset.Now);
+        vm.Pages[0].Commit(text);
+        vm.Pages[0].RequestSelection(text.Id);
         var comment = new PdfAnnotation(PdfAnnotationId.New(), PdfAnnotationKind.Comment, 3, new(100, 100, 18, 18), "Fix the total", DateTimeOffset.Now);
         vm.Pages[2].Commit(comment);
-        var row = vm.Markups.Rows.Single();
-        PdfAnnotationId? selected = null;
-        vm.Pages[2].SelectionRequested += id => selected = id;
 
-        vm.JumpToMarkupCommand.Execute(row);
+        // Page 3 has no view when the jump selects; then the page list reuses page 1's view for it.
+        vm.JumpToMarkupCommand.Execute(vm.Markups.Rows.Single(r => r.Id == comment.Id));
+        ((PageView)window.Content!).DataContext = vm.Pages[2];
+        vm.SelectToolCommand.Execute(PdfTool.Select);
+        Drag(window, new Point(118, 704), new Point(130, 715), new Point(140, 726));
+        Assert.Equal((3, 40d), (vm.CurrentPage, vm.Pages[2].Annotations.Single().Bounds.Width));
+
+        // A double-click on the comment, even on a corner handle, edits its label.
+        for (var i = 0; i < 2; i++)
+        {
+            window.MouseDown(new Point(101, 687), MouseButton.Left);
+            window.MouseUp(new Point(101, 687), MouseButton.Left);
+        }
+        window.GetVisualDescendants().OfType<TextBox>().Single().Text = "Total fixed";
+        window.KeyPress(Key.Enter, RawInputModifiers.None);
+        var row = vm.Markups.Rows.Single(r => r.Id == comment.Id);
         vm.ToggleResolvedCommand.Execute(row);
+        Assert.Equal(("Comment", 3, "Total fixed", "Resolved"), (row.TypeLabel, row.PageNumber, row.Text, vm.Markups.Rows.Single(r => r.Id == comment.Id).StatusLabel));
 
-        Assert.Equal((3, comment.Id), (vm.CurrentPage, selected));
-        Assert.Equal(("Comment", 3, "Fix the total", "Resolved"), (row.TypeLabel, row.PageNumber, row.Text, vm.Markups.Rows.Single().StatusLabel));
+        vm.DeleteSelectedCommand.Execute(null);
+        Assert.Equal((text.Id, 0), (vm.Pages[0].Annotations.Single().Id, vm.Pages[2].Annotations.Count));
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -131,36 +131,26 @@ public partial class MainWindowViewModel
 
     // ---- Redact ----
 
+    /// <summary>Removes what lies under the marked areas; the pages and thumbnails are rebuilt to show it.</summary>
     [RelayCommand]
-    private async Task ApplyRedactions()
+    private Task ApplyRedactions()
     {
-        if (workspace.Session is not { } session)
-        {
-            return;
-        }
-
         var marked = Pages.SelectMany(page => page.Annotations.Where(a => a.Kind == PdfAnnotationKind.Redaction).Select(a => (page, a))).ToList();
         if (marked.Count == 0)
         {
             StatusMessage = "Mark areas with the Redact tool first.";
-            return;
+            return Task.CompletedTask;
         }
 
-        await RunAsync("Redacting…", async () =>
+        return ChangePagesAsync($"Applied {marked.Count} redaction(s). Save to make them permanent.", async session =>
         {
-            session.Annotations.Replace([]);
             await session.ApplyRedactionsAsync(marked.Select(m => new PdfRedactionArea(m.page.PageNumber, m.a.Bounds)).ToList());
             foreach (var (page, annotation) in marked)
             {
                 page.RemoveSilent(annotation.Id);
             }
-            undoSteps.Clear();
-            redoSteps.Clear();
-            AfterEdit();
-            RenderGeneration++;
-            RenderInvalidated?.Invoke(this, EventArgs.Empty);
-            StatusMessage = $"Applied {marked.Count} redaction(s). Save to make them permanent.";
-        });
+            rewriteOnSave = true;
+        }, old => old, CurrentPage);
     }
 
     // ---- OCR and conversion ----

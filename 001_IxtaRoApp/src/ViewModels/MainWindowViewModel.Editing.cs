@@ -34,6 +34,9 @@ public partial class MainWindowViewModel
     private (PageViewModel Page, PdfAnnotationId Id)? selection;
     private Bitmap? pendingImageBitmap;
 
+    /// <summary>Set by applied redactions: the next Save rewrites the whole file, so no earlier revision keeps what they removed.</summary>
+    private bool rewriteOnSave;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(WindowTitle))]
     private bool isDirty;
@@ -336,6 +339,7 @@ public partial class MainWindowViewModel
     private void JumpToMarkup(MarkupRow row)
     {
         GoToPage(row.PageNumber, row.Annotation.Bounds);
+        row.Page.NotifySelected(row.Id);
         row.Page.RequestSelection(row.Id);
     }
 
@@ -359,7 +363,8 @@ public partial class MainWindowViewModel
         await RunAsync("Saving…", async () =>
         {
             session.Annotations.Replace(AllAnnotations());
-            await session.Writer.SaveIncrementalAsync(FilePath);
+            await (rewriteOnSave ? session.Writer.SaveFullRewriteAsync(FilePath) : session.Writer.SaveIncrementalAsync(FilePath));
+            rewriteOnSave = false;
             IsDirty = false;
             StatusMessage = "Saved " + Path.GetFileName(FilePath) + ".";
         });

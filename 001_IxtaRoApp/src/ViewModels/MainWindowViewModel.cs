@@ -167,6 +167,8 @@ public partial class MainWindowViewModel : ViewModelBase, IPageRenderHost
                 var fields = await session.Annotations.ReadFieldsAsync();
                 FilePath = session.Metadata.FilePath;
                 BuildPages(fields);
+                GoToPage(1);
+                rewriteOnSave = false;
                 Title = "IxtaRo - " + session.Metadata.Title;
                 IsDocumentOpen = true;
                 settings.AddRecentFile(FilePath);

@@ -221,9 +221,14 @@ public partial class PageViewModel : ObservableObject
 
     public event Action<PdfAnnotationId>? SelectionRequested;
 
-    public void RequestSelection(PdfAnnotationId id) => this.SelectionRequested?.Invoke(id);
+    /// <summary>
+    /// The selected annotation of this page, kept here so that a view bound later shows it.
+    /// </summary>
+    public PdfAnnotationId SelectedId { get; private set; }
 
-    public void NotifySelected(PdfAnnotationId id) => this.host.OnAnnotationSelectionChanged(this, id);
+    public void RequestSelection(PdfAnnotationId id) => this.SelectionRequested?.Invoke(this.SelectedId = id);
+
+    public void NotifySelected(PdfAnnotationId id) => this.host.OnAnnotationSelectionChanged(this, this.SelectedId = id);
 
     /// <summary>
     /// A freshly drawn annotation. Goes through the host so undo and

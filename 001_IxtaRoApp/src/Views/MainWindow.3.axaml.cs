@@ -28,7 +28,7 @@ public partial class MainWindow
     /// <summary>A command of the menu, its keys (the first one is shown) and the palette.</summary>
     public sealed record AppCommand(string Menu, string Name, string[] Keys, Func<Task> Run, bool NeedsDocument = true)
     {
-        public string KeyText => Keys.Length > 0 ? Keys[0] : string.Empty;
+        public string KeyText => Gestures.FirstOrDefault()?.ToString("p", null) ?? string.Empty;
 
         public KeyGesture[] Gestures { get; } = Keys.Select(KeyGesture.Parse).ToArray();
     }
@@ -66,6 +66,14 @@ public partial class MainWindow
             }
         };
         Opened += async (_, _) => await OnOpenedAsync();
+        // The page keys turn pages wherever the focus is, before the scroller and the lists take them.
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key is Key.PageDown or Key.PageUp or Key.Home or Key.End)
+            {
+                OnKeyDown(e);
+            }
+        }, RoutingStrategies.Tunnel);
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -152,7 +160,7 @@ public partial class MainWindow
             new("Edit", "Find", ["Ctrl+F"], () => Run(() => SearchBox.Focus())),
             new("Edit", "Next match", ["F3"], () => Run(() => vm.NextMatchCommand.Execute(null))),
             new("Edit", "Command palette", ["Ctrl+K"], PaletteAsync, NeedsDocument: false),
-            new("View", "Zoom in", ["Ctrl+OemPlus", "Ctrl+Add"], () => Run(() => vm.ZoomInCommand.Execute(null))),
+            new("View", "Zoom in", ["Ctrl+OemPlus", "Ctrl+Shift+OemPlus", "Ctrl+Add"], () => Run(() => vm.ZoomInCommand.Execute(null))),
             new("View", "Zoom out", ["Ctrl+OemMinus", "Ctrl+Subtract"], () => Run(() => vm.ZoomOutCommand.Execute(null))),
             new("View", "Actual size", ["Ctrl+D0", "Ctrl+NumPad0"], () => Run(() => vm.ActualSizeCommand.Execute(null))),
             new("View", "Fit page", ["Ctrl+D1", "Ctrl+NumPad1"], () => Run(() => vm.FitPageCommand.Execute(null))),
