@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
@@ -138,7 +139,7 @@ public class AppTests
     }
 
     [AvaloniaFact]
-    public void A_wrong_key_is_refused_and_the_trial_stays()
+    public async Task A_wrong_key_is_refused_and_the_trial_stays()
     {
         var settings = new AppSettings();
         var vm = AppTestSetup.ViewModel(settings);
@@ -146,6 +147,16 @@ public class AppTests
         Assert.False(vm.Activate("RCPDF-abc.def"));
 
         Assert.Equal(("That licence key is not valid.", "Trial: 14 days left", null), (vm.StatusMessage, vm.LicenceStatus, settings.LicenceKey));
+
+        // Opened from the status bar, the dialog takes the keys typed in it, not the window behind.
+        var window = new MainWindow(new AppSettings { OnboardingComplete = true }) { DataContext = vm };
+        window.Show();
+        Click(window, "Trial: 14 days left");
+        await AppTestSetup.Settle(() => window.OwnedWindows.Count > 0);
+        var dialog = OwnedWindow<LicenceDialog>(window);
+        dialog.KeyTextInput("x");
+        Assert.Equal("x", dialog.FindControl<TextBox>("KeyBox")!.Text);
+        window.Close();
     }
 
     [AvaloniaFact]

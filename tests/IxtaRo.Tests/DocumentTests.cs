@@ -146,7 +146,7 @@ public class DocumentTests
     }
 
     [AvaloniaFact]
-    public async Task A_signed_copy_verifies_and_a_pdf_the_signer_cannot_amend_says_why()
+    public async Task A_signed_copy_verifies_the_check_leaves_it_unverified_and_a_pdf_the_signer_cannot_amend_says_why()
     {
         var vm = await Open(Pages("contract.pdf", "Terms", "Signature page"));
         vm.GoToPage(2);
@@ -158,6 +158,7 @@ public class DocumentTests
         Assert.Equal(certificate.Certificate.Thumbprint, TestPdf.VerifiedSigner(signed).Thumbprint);
 
         var again = await Open(signed);
+        Assert.Contains("Signature Document: not verified. This engine cannot validate signatures.", await again.CheckDocumentAsync());
         Assert.False((await again.SignAsync(certificate, Path.Combine(folder, "twice.pdf")))!.Success);
         Assert.StartsWith("This PDF already contains form or signature fields", again.StatusMessage);
     }

@@ -124,5 +124,8 @@ public class ToolsTests
 
         var error = await Assert.ThrowsAsync<PdfEngineException>(() => cups.PrintAsync(document, session, new PrintOptions("NoSuchPrinter", 1, "", "A4", PrintOrientation.Portrait, true)));
         Assert.StartsWith("lp failed:", error.Message);
+        // On Windows a range that is no range fails the print in the same way.
+        var range = await Assert.ThrowsAsync<PdfEngineException>(() => new WindowsPrintService().PrintAsync(document, session, new PrintOptions("PDF", 1, "abc", "A4", PrintOrientation.Portrait, true)));
+        Assert.Equal("\"abc\" is not a page range.", range.Message);
     }
 }

@@ -256,7 +256,11 @@ public partial class MainWindowViewModel
 
         StatusMessage = "Checking…";
         findings.AddRange((await session.Validation.ValidateStructureAsync()).Select(i => $"{i.Severity}: {i.Message}"));
-        findings.AddRange((await session.Validation.ValidateSignaturesAsync()).Select(s => $"Signature {s.FieldName}: {s.Status}. {s.Summary}"));
+        // A signature is called valid only by an engine that verifies signatures.
+        var verifies = workspace.State.Engine.Capabilities.CanValidateSignatures;
+        findings.AddRange((await session.Validation.ValidateSignaturesAsync()).Select(s => verifies
+            ? $"Signature {s.FieldName}: {s.Status}. {s.Summary}"
+            : $"Signature {s.FieldName}: not verified. This engine cannot validate signatures."));
         var check = await structureTool.CheckAsync(FilePath);
         if (!check.ToolAvailable)
         {

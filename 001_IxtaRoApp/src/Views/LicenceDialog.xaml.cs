@@ -18,6 +18,7 @@ public partial class LicenceDialog : Window
     {
         InitializeComponent();
         StatusText.Text = "Current: " + currentStatus;
+        Opened += (_, _) => KeyBox.Focus();
     }
 
     private void Activate_OnClick(object? sender, RoutedEventArgs e)

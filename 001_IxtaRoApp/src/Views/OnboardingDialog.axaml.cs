@@ -16,6 +16,7 @@ public partial class OnboardingDialog : Window
     {
         this.settings = settings;
         InitializeComponent();
+        Opened += (_, _) => FirstNameBox.Focus();
     }
 
     private void Start_OnClick(object sender, RoutedEventArgs e)

@@ -42,6 +42,7 @@ public partial class SupportDialog : Window
         }
 
         EmailBox.Text = prefillEmail ?? string.Empty;
+        Opened += (_, _) => MessageBox.Focus();
     }
 
     private async void Send_OnClick(object? sender, RoutedEventArgs e)

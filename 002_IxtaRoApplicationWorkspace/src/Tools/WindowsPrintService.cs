@@ -53,7 +53,10 @@ public sealed class WindowsPrintService : IPrintService
                     Marshal.Copy(render.BgraPixels, row * render.Width * 4, data.Scan0 + row * data.Stride, render.Width * 4);
                 }
                 bitmap.UnlockBits(data);
-                e.Graphics!.DrawImage(bitmap, e.MarginBounds);
+                // The page keeps its proportions inside the margins.
+                var margins = e.MarginBounds;
+                var scale = Math.Min((double)margins.Width / render.Width, (double)margins.Height / render.Height);
+                e.Graphics!.DrawImage(bitmap, margins.X, margins.Y, (float)(render.Width * scale), (float)(render.Height * scale));
                 next++;
                 e.HasMorePages = next < pages.Count;
             };
@@ -73,8 +76,11 @@ public sealed class WindowsPrintService : IPrintService
         foreach (var part in range.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var bounds = part.Split('-', StringSplitOptions.TrimEntries);
-            var first = int.Parse(bounds[0]);
-            var last = bounds.Length > 1 ? int.Parse(bounds[1]) : first;
+            // A range that is not numbers fails the print, as lp does.
+            if (!int.TryParse(bounds[0], out var first) || !int.TryParse(bounds.Length > 1 ? bounds[1] : bounds[0], out var last))
+            {
+                throw new PdfEngineException($"\"{range}\" is not a page range.");
+            }
             pages.AddRange(Enumerable.Range(first, Math.Max(0, last - first + 1)).Where(p => p >= 1 && p <= pageCount));
         }
         return pages;
