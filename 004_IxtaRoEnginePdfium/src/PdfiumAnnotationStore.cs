@@ -108,9 +108,10 @@ internal sealed class PdfiumAnnotationStore(PdfiumDocumentContext context) : IPd
         foreach (var group in groups)
         {
             var page = context.EnsurePage(group.Key);
-            foreach (var item in group.Select(entry => (entry.Handle, Index: fpdf_annot.FPDFPageGetAnnotIndex(page, entry.Handle))).Where(static x => x.Index >= 0).OrderByDescending(static x => x.Index))
+            // A handle whose annotation is no longer on the page is closed too.
+            foreach (var item in group.Select(entry => (entry.Handle, Index: fpdf_annot.FPDFPageGetAnnotIndex(page, entry.Handle))).OrderByDescending(static x => x.Index))
             {
-                fpdf_annot.FPDFPageRemoveAnnot(page, item.Index);
+                if (item.Index >= 0) fpdf_annot.FPDFPageRemoveAnnot(page, item.Index);
                 fpdf_annot.FPDFPageCloseAnnot(item.Handle);
             }
             context.MarkDirty(group.Key);

@@ -229,14 +229,14 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                 }
 
                 // After deletion, the remaining pages appear in ascending page-number order. This
-                // list mirrors the document's current order as pages are moved.
-                List<int> order = [.. pageNumbers.Where(p => p >= 1 && p <= total).OrderBy(p => p)];
-                for (int target = 0; target < pageNumbers.Count; target++)
+                // list mirrors the document's current order as pages are moved; each kept page is
+                // placed once, at the position of its first mention.
+                List<int> wanted = [.. pageNumbers.Where(p => p >= 1 && p <= total).Distinct()];
+                List<int> order = [.. wanted.Order()];
+                for (int target = 0; target < wanted.Count; target++)
                 {
-                    int page = pageNumbers[target];
+                    int page = wanted[target];
                     int current = order.IndexOf(page);
-                    // Skips numbers that were not kept. A duplicate resolves to its first
-                    // position, and later copies are skipped.
                     if (current < 0 || current == target)
                     {
                         continue;
@@ -300,7 +300,9 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                 };
                 writer.WriteBlock = block;
 
-                int saved = fpdf_save.FPDF_SaveAsCopy(doc, writer, 1);
+                // A full rewrite (FPDF_NO_INCREMENTAL), so the deleted pages are not carried over
+                // in the original bytes.
+                int saved = fpdf_save.FPDF_SaveAsCopy(doc, writer, 2);
                 // Keeps the delegate alive until native code has finished calling it through the
                 // function pointer.
                 GC.KeepAlive(block);

@@ -30,5 +30,5 @@ internal sealed class PdfiumValidationService(PdfiumDocumentContext context, Pdf
             return pages <= 0 ? [new PdfValidationIssue("IXTARO-NO-PAGES", "The document reports no readable pages.", PdfValidationSeverity.Error)] : [new PdfValidationIssue("IXTARO-STRUCTURE-OK", $"Document opened cleanly with {pages} page(s).", PdfValidationSeverity.Information)];
         }, cancellationToken);
     public Task<IReadOnlyList<PdfSignatureValidation>> ValidateSignaturesAsync(CancellationToken cancellationToken = default)
-        => Task.FromResult<IReadOnlyList<PdfSignatureValidation>>(metadata.HasSignatures ? [new("Document", IxtaRo.Domain.Signatures.SignatureValidationStatus.Valid, "Signature validation arrives with the signing service.")] : []);
+        => Task.FromResult<IReadOnlyList<PdfSignatureValidation>>(metadata.HasSignatures ? [new("Document", IxtaRo.Domain.Signatures.SignatureValidationStatus.Unknown, "Signature validation arrives with the signing service.")] : []);
 }

@@ -21,6 +21,8 @@ internal sealed class PdfiumRenderer(PdfiumDocumentContext context) : IPdfRender
         if (scale <= 0) scale = 1;
         int width = Math.Max(1, (int)Math.Round(FPDF_GetPageWidth(page) * scale));
         int height = Math.Max(1, (int)Math.Round(FPDF_GetPageHeight(page) * scale));
+        // A quarter turn swaps the bitmap's sides, so the page keeps its proportions.
+        if (request.Rotation is PageRotation.Rotate90 or PageRotation.Rotate270) (width, height) = (height, width);
         // Alpha flag 1 gives 4 bytes per pixel, which CopyTightBgra relies on.
         FpdfBitmapT bitmap = FPDFBitmapCreate(width, height, 1);
         try {

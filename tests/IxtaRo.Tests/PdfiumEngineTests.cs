@@ -40,6 +40,8 @@ public class PdfiumEngineTests
         var full = await session.Renderer.RenderPageAsync(new PdfRenderRequest(1, 0.5, PageRotation.None, 144));
         Assert.Equal((612, 792), (full.Width, full.Height));
         Assert.Equal(612 * 792 * 4, full.BgraPixels.Length);
+        var turned = await session.Renderer.RenderPageAsync(new PdfRenderRequest(1, 0.5, PageRotation.Rotate90, 72));
+        Assert.Equal((396, 306), (turned.Width, turned.Height));
 
         // The text's baseline sits 100 points below the top, from x = 72; the corner stays white.
         bool Dark(int x, int y) => full.BgraPixels[(y * full.Width + x) * 4 + 1] < 110;
@@ -115,8 +117,11 @@ public class PdfiumEngineTests
         var destination = Path.Combine(folder, "extract.pdf");
         await using (var session = await engine.OpenAsync(new PdfOpenRequest(source)))
         {
-            await session.ExtractPagesToFileAsync(source, [3, 1], destination);
+            await session.ExtractPagesToFileAsync(source, [3, 9, 3, 1], destination);
         }
+
+        // A page left out is not in the file's bytes either.
+        Assert.DoesNotContain("Page Two", Encoding.Latin1.GetString(await File.ReadAllBytesAsync(destination)));
 
         await using var extracted = await engine.OpenAsync(new PdfOpenRequest(destination));
         Assert.Equal(2, extracted.Metadata.PageCount);

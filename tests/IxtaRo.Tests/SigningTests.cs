@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using IxtaRo.Domain.Documents;
+using IxtaRo.Domain.Signatures;
 using IxtaRo.Engine.Abstractions;
 using IxtaRo.Engine.Pdfium;
 using IxtaRo.Engine.Qpdf;
@@ -45,6 +46,8 @@ public class SigningTests
 
         await using var session = await engine.OpenAsync(new PdfOpenRequest(output));
         Assert.True(session.Metadata.HasSignatures);
+        // PDFium does not verify signatures, so it calls none valid.
+        Assert.Equal(SignatureValidationStatus.Unknown, Assert.Single(await session.Validation.ValidateSignaturesAsync()).Status);
         // PDFium draws no widgets without a form environment, so the page is found through qpdf's page list.
         var pages = System.Text.Json.JsonDocument.Parse(TestPdf.Run("qpdf", "--json", "--json-key=pages", output)).RootElement.GetProperty("pages");
         var pageObject = pages[1].GetProperty("object").GetString()!.Replace(" R", " obj");

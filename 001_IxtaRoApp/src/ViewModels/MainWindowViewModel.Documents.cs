@@ -108,7 +108,7 @@ public partial class MainWindowViewModel
             {
                 File.Delete(snapshot);
             }
-            StatusMessage = $"Extracted {pageNumbers.Count} page(s) to {Path.GetFileName(destination)}.";
+            StatusMessage = $"Extracted {pageNumbers.Distinct().Count()} page(s) to {Path.GetFileName(destination)}.";
         });
     }
 
