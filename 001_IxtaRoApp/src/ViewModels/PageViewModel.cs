@@ -48,6 +48,11 @@ public partial class PageViewModel : ObservableObject
     private int renderedGeneration = -1;
 
     /// <summary>
+    /// Set by Detach, so that a render still in flight neither keeps its bitmap nor renders again.
+    /// </summary>
+    private bool detached;
+
+    /// <summary>
     /// Non-positive page sizes fall back to A4 portrait, so the display size and coordinate
     /// conversions never divide by zero. Thumbnails don't subscribe to host invalidation and stay
     /// at their fixed width.
@@ -74,6 +79,7 @@ public partial class PageViewModel : ObservableObject
     /// </summary>
     public void Detach()
     {
+        this.detached = true;
         // Matches the constructor, which subscribes only non-thumbnails.
         if (!this.IsThumbnail)
         {
@@ -612,9 +618,9 @@ public partial class PageViewModel : ObservableObject
             {
                 int generation = this.host.RenderGeneration;
                 // Thumbnails ignore the generation because their zoom never depends on the host.
-                if (this.IsRendered && (this.IsThumbnail || this.renderedGeneration == generation))
+                if (this.detached || (this.IsRendered && (this.IsThumbnail || this.renderedGeneration == generation)))
                 {
-                    return; // already 1:1 at this zoom
+                    return; // already 1:1 at this zoom, or detached
                 }
 
                 if (!this.IsThumbnail)
@@ -632,9 +638,9 @@ public partial class PageViewModel : ObservableObject
                 IxtaRo.Engine.Abstractions.PdfRenderResult result;
                 try
                 {
-                    // ConfigureAwait(false) means the code below runs off the UI thread, so the
-                    // image swap is dispatched back.
-                    result = await this.host.Renderer.RenderPageAsync(request).ConfigureAwait(false);
+                    // The loop resumes on the UI thread, where the host changes the generation, so
+                    // an invalidation cannot fall between the checks and the reset of isRendering.
+                    result = await this.host.Renderer.RenderPageAsync(request);
                 }
                 catch
                 {
@@ -649,9 +655,10 @@ public partial class PageViewModel : ObservableObject
                 Bitmap bitmap = PdfBitmapFactory.FromRenderResult(result);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    // Re-checked on the UI thread because the generation can change between the
-                    // dispatch and this call. The unused bitmap is disposed.
-                    if (generation != this.host.RenderGeneration)
+                    // Re-checked because the generation can change between the dispatch and this
+                    // call, and a page detached meanwhile takes no bitmap. The unused bitmap is
+                    // disposed.
+                    if (this.detached || generation != this.host.RenderGeneration)
                     {
                         bitmap.Dispose();
                         return;
