@@ -80,7 +80,8 @@ internal sealed partial class PdfLayout
 
         var inner = DictInner(ReadObject(text, offsets, node));
         var mediaBox = ParseMediaBox(inner) ?? inheritedMediaBox;
-        var typeMatch = TypeRegex().Match(inner);
+        // The node's own /Type, not one of a dictionary nested in it, such as a transparency group.
+        var typeMatch = TypeRegex().Matches(inner).FirstOrDefault(m => m.Groups[1].Value is "Page" or "Pages");
         if (typeMatch is { Success: true } && typeMatch.Groups[1].Value == "Page")
         {
             counter++;
@@ -326,7 +327,7 @@ internal sealed partial class PdfLayout
     /// <summary>
     /// A subsection header is "first count" followed by a line end, for example "0 6".
     /// </summary>
-    [GeneratedRegex(@"(\d+)\s+(\d+)\s*\r?\n")] private static partial Regex SubsectionRegex();
+    [GeneratedRegex(@"(\d+)\s+(\d+)\s*[\r\n]")] private static partial Regex SubsectionRegex();
     /// <summary>
     /// Entries are a ten-digit offset, a five-digit generation, then n for in use or f for free.
     /// </summary>

@@ -57,6 +57,23 @@ public class SigningTests
     }
 
     [Fact]
+    public void A_page_with_a_nested_typed_dictionary_before_its_type_is_found()
+    {
+        // qpdf repairs the cross-reference table and writes the keys in order, so /Group comes before /Type.
+        var plain = File.ReadAllText(TestPdf.Write(Path.Combine(folder, "plain.pdf"), (612, 792, "First"), (612, 792, "Second")), Encoding.Latin1);
+        var edited = Path.Combine(folder, "edited.pdf");
+        File.WriteAllText(edited, plain.Replace("/Type /Page /Parent", "/Group << /Type /Group /S /Transparency >> /Type /Page /Parent"), Encoding.Latin1);
+        var input = Path.Combine(folder, "group.pdf");
+        TestPdf.Run("qpdf", edited, input);
+        using var certificate = CertificateFactory.CreateSelfSigned("Jane Doe");
+
+        var result = PdfSigner.Sign(input, Path.Combine(folder, "signed.pdf"), certificate,
+            new PdfSignRequest(Visible: new PdfVisibleSignature(2, SignaturePosition.BottomRight)));
+
+        Assert.True(result.Success, result.Message);
+    }
+
+    [Fact]
     public async Task A_pdf_the_signer_cannot_amend_gives_its_message()
     {
         var input = await SavedByEngine();
