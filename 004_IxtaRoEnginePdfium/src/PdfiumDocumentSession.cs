@@ -237,7 +237,7 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                 {
                     int page = wanted[target];
                     int current = order.IndexOf(page);
-                    if (current < 0 || current == target)
+                    if (current == target)
                     {
                         continue;
                     }
@@ -300,9 +300,8 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                 };
                 writer.WriteBlock = block;
 
-                // A full rewrite (FPDF_NO_INCREMENTAL), so the deleted pages are not carried over
-                // in the original bytes.
-                int saved = fpdf_save.FPDF_SaveAsCopy(doc, writer, 2);
+                // A full rewrite, so the deleted pages are not carried over in the original bytes.
+                int saved = fpdf_save.FPDF_SaveAsCopy(doc, writer, PdfiumWriter.SaveNoIncremental);
                 // Keeps the delegate alive until native code has finished calling it through the
                 // function pointer.
                 GC.KeepAlive(block);

@@ -8,7 +8,7 @@ namespace IxtaRo.Engine.Pdfium;
 // FPDF_SaveAsCopy with FPDF_INCREMENTAL preserves history; full rewrite uses FPDF_NO_INCREMENTAL.
 internal sealed class PdfiumWriter(PdfiumDocumentContext context) : IPdfWriter {
     private const ulong SaveIncremental = 1UL;
-    private const ulong SaveNoIncremental = 2UL;
+    internal const ulong SaveNoIncremental = 2UL;
 
     public Task SaveIncrementalAsync(string destinationPath, CancellationToken cancellationToken = default)
         => SaveAsync(destinationPath, SaveIncremental, cancellationToken);
