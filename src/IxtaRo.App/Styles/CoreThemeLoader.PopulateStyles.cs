@@ -1,22 +1,14 @@
-using global::System;
-using global::System.Text;
-using global::System.IO;
-using global::System.Collections.Generic;
-using global::System.Linq;
-using global::Avalonia;
-using global::Avalonia.Controls;
-using global::Avalonia.Controls.Documents;
-using global::Avalonia.Controls.Presenters;
-using global::Avalonia.Media;
-using global::Avalonia.Media.Immutable;
-using global::Avalonia.Media.Imaging;
-using global::Avalonia.Platform;
-using global::Avalonia.Styling;
-using global::Avalonia.Markup.Xaml.MarkupExtensions;
-using global::Avalonia.Markup.Xaml;
-using global::Avalonia.Layout;
-using global::Avalonia.Controls.Primitives;
-namespace CompiledAvaloniaXaml
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Presenters;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Styling;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Layout;
+using Avalonia.Controls.Primitives;
+namespace IxtaRo.App.Styles
 {
 	public partial class CoreThemeLoader
 	{
@@ -480,11 +472,11 @@ namespace CompiledAvaloniaXaml
 		/// running application. If neither has the key, or no application exists yet, the setter
 		/// gets null. Later changes to the resource are not picked up.
 		/// </summary>
-		private static object StaticResource(Styles styles, string key)
+		private static object StaticResource(Avalonia.Styling.Styles styles, string key)
 		{
 			if (styles.TryGetResource(key, null, out var value))
 				return value;
-			return Application.Current?.FindResource(key);
+			return Avalonia.Application.Current?.FindResource(key);
 		}
 	}
 }

@@ -1,7 +1,7 @@
-namespace CompiledAvaloniaXaml
+namespace IxtaRo.App.Styles
 {
     /// <summary>The styles of Styles/Controls.axaml, filled in by <see cref="PopulateStyles"/>.</summary>
-    public partial class CoreThemeLoader : global::Avalonia.Styling.Styles
+    public partial class CoreThemeLoader : Avalonia.Styling.Styles
     {
         public CoreThemeLoader()
         {
