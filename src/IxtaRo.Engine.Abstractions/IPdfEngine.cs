@@ -1,18 +1,15 @@
+using IxtaRo.Domain.Annotations;
 using IxtaRo.Domain.Documents;
 using IxtaRo.Domain.Signatures;
 
 namespace IxtaRo.Engine.Abstractions;
 
-public sealed record PdfOpenRequest(string FilePath, string? Password = null);
-
-public sealed record PdfRenderRequest(int PageNumber, double Zoom, PageRotation Rotation, double Dpi);
-
 /// <summary>
-/// Record equality compares BgraPixels by reference, so two results with identical pixels are equal
-/// only when they share one array.
+/// Entry point: opening a request yields a session that owns the per-document services.
 /// </summary>
-public sealed record PdfRenderResult(int Width, int Height, double Dpi, byte[] BgraPixels);
+public interface IPdfEngine
+{
+    PdfEngineDescriptor Descriptor { get; }
 
-public sealed record PdfValidationIssue(string Code, string Message, PdfValidationSeverity Severity);
-
-public sealed record PdfSignatureValidation(string FieldName, SignatureValidationStatus Status, string Summary);
+    Task<IPdfDocumentSession> OpenAsync(PdfOpenRequest request, CancellationToken cancellationToken = default);
+}
