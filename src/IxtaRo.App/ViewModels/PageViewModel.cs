@@ -635,7 +635,7 @@ public partial class PageViewModel : ObservableObject
                     PageRotation.None,
                     72d * this.host.DeviceScale);
 
-                IxtaRo.Engine.Abstractions.PdfRenderResult result;
+                PdfRenderResult result;
                 try
                 {
                     // The loop resumes on the UI thread, where the host changes the generation, so

@@ -2,12 +2,12 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using IxtaRo.App.Diagnostics;
+using IxtaRo.App.Support;
 using IxtaRo.App.ViewModels;
-using CoreWindow = Avalonia.Controls.Window;
 
 namespace IxtaRo.App.Views;
 
-public partial class MainWindow : CoreWindow
+public partial class MainWindow : Window
 {
     private async void RequestFeature_OnClick(object? sender, RoutedEventArgs e)
     {
@@ -21,14 +21,14 @@ public partial class MainWindow : CoreWindow
     /// </summary>
     private async void SendDiagnostics_OnClick(object? sender, RoutedEventArgs e)
     {
-        var support = new IxtaRo.App.Support.SupportClient();
-        var ok = await support.SendAsync(new IxtaRo.App.Support.SupportClient.SupportSubmission(
+        var support = new SupportClient();
+        var ok = await support.SendAsync(new SupportClient.SupportSubmission(
             "bug",
             settings.Email,
             "(user-initiated diagnostics upload)",
             AppVersion.Display,
-            $"{System.Environment.OSVersion.Platform} {System.Environment.OSVersion.VersionString}",
-            IxtaRo.App.Support.SupportClient.ReadRedactedLogTail(),
+            $"{Environment.OSVersion.Platform} {Environment.OSVersion.VersionString}",
+            SupportClient.ReadRedactedLogTail(),
             CrashReporting.LastEventId));
         // The window may have no bound view model, so the result is only shown when one is set.
         if (boundViewModel is not null)

@@ -12,7 +12,7 @@ namespace IxtaRo.App.Views;
 /// </summary>
 public partial class SettingsDialog : Window
 {
-    private readonly IxtaRo.App.AppSettings settings;
+    private readonly AppSettings settings;
 
     private static readonly (string Name, uint Argb)[] Accents =
     {
@@ -25,8 +25,8 @@ public partial class SettingsDialog : Window
         ("Red", 0xFFC0392Bu)
     };
 
-    public SettingsDialog() : this(new IxtaRo.App.AppSettings()) { }
-    public SettingsDialog(IxtaRo.App.AppSettings settings)
+    public SettingsDialog() : this(new AppSettings()) { }
+    public SettingsDialog(AppSettings settings)
     {
         this.settings = settings;
         InitializeComponent();
@@ -110,7 +110,7 @@ public partial class SettingsDialog : Window
                 Content = "Remove",
                 FontSize = 12
             };
-            Avalonia.Controls.Grid.SetColumn(remove, 1);
+            Grid.SetColumn(remove, 1);
             remove.Click += (_, _) =>
             {
                 // Only the first equal entry is removed, so one of two duplicate signatures stays.
