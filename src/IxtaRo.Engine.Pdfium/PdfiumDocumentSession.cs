@@ -259,10 +259,8 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
 
     private static bool Intersects(float left, float bottom, float right, float top, PdfRect r)
     {
-        // The names do not match their roles: rr is the left edge, rt the bottom, rl the right and
-        // rb the top of r, with Y taken as the bottom.
-        double rr = r.X, rt = r.Y, rl = r.X + r.Width, rb = r.Y + r.Height;
-        return right > rr && left < rl && top > rt && bottom < rb;
+        double rectLeft = r.X, rectBottom = r.Y, rectRight = r.X + r.Width, rectTop = r.Y + r.Height;
+        return right > rectLeft && left < rectRight && top > rectBottom && bottom < rectTop;
     }
 
     private static void SaveDocumentCopy(FpdfDocumentT doc, string destinationPath)
@@ -371,9 +369,7 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
             try
             {
                 double l = region.X, r = region.X + region.Width;
-                // The variable named top holds the lower Y bound and b holds the upper one. The
-                // filter below checks cy against that range.
-                double top = region.Y, b = region.Y + region.Height;
+                double bottom = region.Y, top = region.Y + region.Height;
                 int count = fpdf_text.FPDFTextCountChars(textPage);
 
                 // Each accepted character essentially merges into an existing vertical band if they vertically overlap
@@ -392,7 +388,7 @@ internal sealed class PdfiumDocumentSession : IPdfDocumentSession
                     double cy = (cb + ct) / 2.0;
                     // A character counts as inside the region only if the center of its box falls
                     // within it.
-                    if (cx < l || cx > r || cy < top || cy > b)
+                    if (cx < l || cx > r || cy < bottom || cy > top)
                     {
                         continue;
                     }
