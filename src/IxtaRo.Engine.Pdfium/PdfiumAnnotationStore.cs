@@ -240,28 +240,27 @@ internal sealed class PdfiumAnnotationStore(PdfiumDocumentContext context) : IPd
     private static void AddInkStroke(FpdfAnnotationT annot, IReadOnlyList<PdfPoint> points)
     {
         if (PointInstanceProperty is null || PointOwnsField is null) return;
-        var max = points.Count * 2;
-        var flat = new float[max];
+        var flat = new float[points.Count * 2];
         for (var i = 0; i < points.Count; i++)
         {
             flat[i * 2] = (float)points[i].X;
             flat[i * 2 + 1] = (float)points[i].Y;
         }
         var ptr = Marshal.AllocHGlobal(points.Count * 8);
-        var struct_ = new FS_POINTF_();
-        var savedHandle = (nint)PointInstanceProperty.GetValue(struct_)!;
+        var firstPoint = new FS_POINTF_();
+        var savedHandle = (nint)PointInstanceProperty.GetValue(firstPoint)!;
         try
         {
             Marshal.Copy(flat, 0, ptr, flat.Length);
-            PointOwnsField.SetValue(struct_, false);
-            PointInstanceProperty.SetValue(struct_, ptr);
-            fpdf_annot.FPDFAnnotAddInkStroke(annot, struct_, (ulong)points.Count);
+            PointOwnsField.SetValue(firstPoint, false);
+            PointInstanceProperty.SetValue(firstPoint, ptr);
+            fpdf_annot.FPDFAnnotAddInkStroke(annot, firstPoint, (ulong)points.Count);
         }
         finally
         {
-            PointInstanceProperty.SetValue(struct_, savedHandle);
-            PointOwnsField.SetValue(struct_, true);
-            struct_.Dispose();
+            PointInstanceProperty.SetValue(firstPoint, savedHandle);
+            PointOwnsField.SetValue(firstPoint, true);
+            firstPoint.Dispose();
             Marshal.FreeHGlobal(ptr);
         }
     }
@@ -280,14 +279,14 @@ internal sealed class PdfiumAnnotationStore(PdfiumDocumentContext context) : IPd
     }
     private static int MapSubtype(PdfAnnotationKind kind) => kind switch
     {
-        PdfAnnotationKind.Highlight => 9,
-        PdfAnnotationKind.Ink => 15,
-        PdfAnnotationKind.Text => 3,
-        PdfAnnotationKind.Shape => 5,
-        PdfAnnotationKind.Stamp => 3,
-        PdfAnnotationKind.Comment => 1,
-        PdfAnnotationKind.Redaction => 5,
-        PdfAnnotationKind.FormField => 3,
+        PdfAnnotationKind.Highlight => PdfiumNative.SubtypeHighlight,
+        PdfAnnotationKind.Ink => PdfiumNative.SubtypeInk,
+        PdfAnnotationKind.Text => PdfiumNative.SubtypeFreeText,
+        PdfAnnotationKind.Shape => PdfiumNative.SubtypeSquare,
+        PdfAnnotationKind.Stamp => PdfiumNative.SubtypeFreeText,
+        PdfAnnotationKind.Comment => PdfiumNative.SubtypeText,
+        PdfAnnotationKind.Redaction => PdfiumNative.SubtypeSquare,
+        PdfAnnotationKind.FormField => PdfiumNative.SubtypeFreeText,
         _ => -1
     };
     private static (uint R, uint G, uint B, uint A) ColorFor(PdfAnnotation annotation) => annotation.Kind switch

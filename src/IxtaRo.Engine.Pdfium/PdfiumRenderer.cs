@@ -1,4 +1,3 @@
-using System.Buffers;
 using IxtaRo.Domain.Documents;
 using IxtaRo.Engine.Abstractions;
 using PDFiumCore;
@@ -28,8 +27,7 @@ internal sealed class PdfiumRenderer(PdfiumDocumentContext context) : IPdfRender
         try {
             // Opaque white background, because unpainted pixels would otherwise stay transparent.
             FPDFBitmapFillRect(bitmap, 0, 0, width, height, 0xFFFFFFFFu);
-            int flags = 1; // FPDF_ANNOT
-            FPDF_RenderPageBitmap(bitmap, page, 0, 0, width, height, RotationToFlag(request.Rotation), flags);
+            FPDF_RenderPageBitmap(bitmap, page, 0, 0, width, height, RotationToFlag(request.Rotation), PdfiumNative.RenderAnnotations);
             nint buffer = FPDFBitmapGetBuffer(bitmap);
             int stride = FPDFBitmapGetStride(bitmap);
             byte[] pixels = CopyTightBgra(buffer, stride, width, height);
