@@ -24,7 +24,7 @@ public partial class App : Avalonia.Application
     {
         // This is a no-op before the application exists, and SetBrush's null-forgiving access
         // relies on that.
-        if (Avalonia.Application.Current is not { } app)
+        if (Avalonia.Application.Current is null)
         {
             return;
         }

@@ -198,9 +198,9 @@ internal sealed partial class PdfLayout
             var dict = DictInnerAt(text, i);
             // /Size and /Root are taken from the newest trailer that defines them; older trailers
             // never override them.
-            if (!foundSize && FindInt(dict, "/Size") is { } size1)
+            if (!foundSize && FindInt(dict, "/Size") is { } trailerSize)
             {
-                size = size1;
+                size = trailerSize;
                 foundSize = true;
             }
             if (!foundRoot && FindRef(dict, "/Root") is { } r)

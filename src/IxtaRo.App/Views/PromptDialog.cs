@@ -8,11 +8,8 @@ namespace IxtaRo.App.Views;
 /// <summary>The plainest prompts: a message with buttons, optionally with a text box for an answer.</summary>
 public sealed class PromptDialog : Window
 {
-    private readonly TextBox? answer;
-
     private PromptDialog(string title, string message, TextBox? answer, string[] buttons, bool cancellable = true)
     {
-        this.answer = answer;
         Title = title;
         Width = 540;
         SizeToContent = SizeToContent.Height;
