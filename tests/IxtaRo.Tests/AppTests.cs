@@ -13,7 +13,7 @@ using Xunit;
 
 namespace IxtaRo.Tests;
 
-/// <summary>The program's start, window, view and dialogs (jobs J1 to J3 and J16 to J19).</summary>
+/// <summary>The program's start, window, view and dialogs.</summary>
 [Collection("App")]
 public class AppTests
 {
@@ -94,7 +94,7 @@ public class AppTests
         Assert.Equal(locked, settings.RecentFiles[0]);
         await vm.Pages[0].EnsureRenderedAsync();
         await vm.Thumbnails[0].EnsureRenderedAsync();
-        Assert.Equal(new PixelSize(612, 792), ((Avalonia.Media.Imaging.Bitmap)vm.Pages[0].Image!).PixelSize);
+        Assert.Equal(new PixelSize(612, 792), vm.Pages[0].Image!.PixelSize);
         Assert.Equal(MainWindowViewModel.ThumbnailWidth, vm.Thumbnails[0].Image!.PixelSize.Width);
 
         var notPdf = Path.Combine(folder, "notes.pdf");

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace IxtaRo.Tests;
 
-/// <summary>Operations on whole documents (jobs J9 to J15 and J20), through the view model as the program joins it.</summary>
+/// <summary>Operations on whole documents, through the view model as the program joins it.</summary>
 [Collection("App")]
 public class DocumentTests
 {

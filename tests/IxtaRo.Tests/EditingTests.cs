@@ -14,7 +14,7 @@ using Xunit;
 
 namespace IxtaRo.Tests;
 
-/// <summary>The page view and editing (jobs J4 to J8), through the view model over the PDFium engine.</summary>
+/// <summary>The page view and editing, through the view model over the PDFium engine.</summary>
 [Collection("App")]
 public class EditingTests
 {
