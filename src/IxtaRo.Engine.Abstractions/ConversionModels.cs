@@ -1,7 +1,3 @@
-using IxtaRo.Domain.Annotations;
-using IxtaRo.Domain.Documents;
-using IxtaRo.Domain.Signatures;
-
 namespace IxtaRo.Engine.Abstractions;
 
 public enum ConversionTarget

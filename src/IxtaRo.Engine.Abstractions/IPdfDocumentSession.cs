@@ -1,6 +1,4 @@
-using IxtaRo.Domain.Annotations;
 using IxtaRo.Domain.Documents;
-using IxtaRo.Domain.Signatures;
 
 namespace IxtaRo.Engine.Abstractions;
 

@@ -1,5 +1,3 @@
-using IxtaRo.Domain.Documents;
-
 namespace IxtaRo.Engine.Abstractions;
 
 /// <summary>

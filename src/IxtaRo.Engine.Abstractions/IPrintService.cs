@@ -1,5 +1,3 @@
-using IxtaRo.Domain.Annotations;
-
 namespace IxtaRo.Engine.Abstractions;
 
 /// <summary>

@@ -1,9 +1,3 @@
-using System.Runtime.CompilerServices;
-using IxtaRo.Domain.Annotations;
-using IxtaRo.Domain.Documents;
-using IxtaRo.Domain.Editing;
-using IxtaRo.Domain.Signatures;
-
 namespace IxtaRo.Engine.Abstractions;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using IxtaRo.Domain.Documents;
 using IxtaRo.Domain.Signatures;
 
 namespace IxtaRo.Engine.Abstractions;

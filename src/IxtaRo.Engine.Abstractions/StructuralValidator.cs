@@ -1,5 +1,3 @@
-using IxtaRo.Domain.Editing;
-
 namespace IxtaRo.Engine.Abstractions;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using IxtaRo.Domain.Annotations;
 using IxtaRo.Domain.Documents;
 using IxtaRo.Engine.Abstractions;
 

@@ -4,7 +4,6 @@ using IxtaRo.Engine.Qpdf;
 using IxtaRo.Engine.Milalor;
 using IxtaRo.Licensing;
 using IxtaRo.Application.Workspace;
-using Avalonia.Platform;
 using IxtaRo.Tools;
 
 namespace IxtaRo.App.Composition;

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using IxtaRo.Domain.Annotations;
 
 namespace IxtaRo.App.Rendering;

@@ -1,7 +1,5 @@
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using IxtaRo.Domain.Annotations;
 
 namespace IxtaRo.App.ViewModels;
