@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using IxtaRo.Domain.Documents;
 
 namespace IxtaRo.Signing;
 
@@ -9,7 +10,7 @@ internal sealed partial class PdfLayout
     public required (int Num, int Gen) Root { get; init; }
     public required (int Num, int Gen) Page { get; init; }
     public required string CatalogInner { get; init; }
-    public double[] MediaBox { get; init; } = new[] { 0.0, 0.0, 595.0, 842.0 };
+    public double[] MediaBox { get; init; } = new[] { 0.0, 0.0, PdfSize.A4PortraitPoints.Width, PdfSize.A4PortraitPoints.Height };
     private string PageInner { get; init; } = string.Empty;
     public required long PrevStartXref { get; init; }
 
@@ -53,7 +54,7 @@ internal sealed partial class PdfLayout
         var counter = 0;
         // Page numbers below 1 are treated as 1; the default media box is used only when no
         // ancestor defines one.
-        var page = ResolvePage(text, offsets, pagesRef, Math.Max(1, pageNumber), ref counter, new[] { 0.0, 0.0, 595.0, 842.0 }, 0)
+        var page = ResolvePage(text, offsets, pagesRef, Math.Max(1, pageNumber), ref counter, new[] { 0.0, 0.0, PdfSize.A4PortraitPoints.Width, PdfSize.A4PortraitPoints.Height }, 0)
             ?? throw new PdfSigningException("The requested page could not be found for signing.");
 
         return new PdfLayout
