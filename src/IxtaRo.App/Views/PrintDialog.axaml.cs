@@ -96,8 +96,8 @@ public partial class PrintDialog : Window
 
     private void UpdateSummary()
     {
-        var pagesDescription = PagesCurrent.IsChecked == true ? 1 : pageCount;
-        SummaryText.Text = $"{pagesDescription} page(s) x {copies} cop{(copies == 1 ? "y" : "ies")}";
+        var pagesToPrint = PagesCurrent.IsChecked == true ? 1 : pageCount;
+        SummaryText.Text = $"{pagesToPrint} page(s) x {copies} cop{(copies == 1 ? "y" : "ies")}";
     }
 
     private void Print_OnClick(object sender, RoutedEventArgs e)
