@@ -7,7 +7,7 @@ namespace IxtaRo.Engine.Qpdf;
 public sealed class QpdfService(string qpdfCommand) : IPdfStructureTool
 {
     // qpdf exits 0 when all is well, 3 when it only warned, 2 on errors.
-    private const int WarningsExitCode = 3;
+    internal const int WarningsExitCode = 3;
 
     public Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default)
         => ToolProcess.IsInstalledAsync(qpdfCommand, "--version", cancellationToken);

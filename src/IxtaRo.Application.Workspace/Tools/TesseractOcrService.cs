@@ -1,4 +1,5 @@
 using IxtaRo.Engine.Abstractions;
+using IxtaRo.Engine.Qpdf;
 
 namespace IxtaRo.Tools;
 
@@ -34,7 +35,7 @@ public sealed class TesseractOcrService(string tesseractCommand, string qpdfComm
                 pages.Add(outputBase + ".pdf");
             }
 
-            await ToolProcess.RunCheckedAsync(qpdfCommand, ["--empty", "--pages", .. pages, "--", destinationPdf], cancellationToken, 3);
+            await ToolProcess.RunCheckedAsync(qpdfCommand, ["--empty", "--pages", .. pages, "--", destinationPdf], cancellationToken, QpdfService.WarningsExitCode);
         }
         finally
         {
