@@ -339,7 +339,6 @@ public partial class MainWindowViewModel
     private void JumpToMarkup(MarkupRow row)
     {
         GoToPage(row.PageNumber, row.Annotation.Bounds);
-        row.Page.NotifySelected(row.Id);
         row.Page.RequestSelection(row.Id);
     }
 

@@ -232,7 +232,21 @@ public partial class PageViewModel : ObservableObject
     /// </summary>
     public PdfAnnotationId SelectedId { get; private set; }
 
-    public void RequestSelection(PdfAnnotationId id) => this.SelectionRequested?.Invoke(this.SelectedId = id);
+    /// <summary>
+    /// Selects an annotation from outside the page's view, such as the markups panel. The host is told
+    /// here, whether or not a view shows the page; a cleared selection comes from the host and is not told back.
+    /// </summary>
+    public void RequestSelection(PdfAnnotationId id)
+    {
+        if (id != default)
+        {
+            this.host.OnAnnotationSelectionChanged(this, id);
+        }
+
+        // Set apart from the event, which a page without a view does not raise.
+        this.SelectedId = id;
+        this.SelectionRequested?.Invoke(id);
+    }
 
     public void NotifySelected(PdfAnnotationId id) => this.host.OnAnnotationSelectionChanged(this, this.SelectedId = id);
 
